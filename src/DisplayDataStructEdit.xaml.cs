@@ -53,7 +53,7 @@ namespace MQTTspBSimulator
                 this.fileName = this.ConfigFilePath;
                 if (!IsCustomLoad || String.IsNullOrEmpty(ConfigFilePath))
                 {
-                    this.fileName = System.AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+                    this.fileName = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
                     this.dataGrid_Nodes.IsEnabled = false;
                     this.dataGrid_Nodes.Visibility = Visibility.Collapsed;
                     this.dataGrid_Variables.SetValue(Grid.ColumnProperty, 0);

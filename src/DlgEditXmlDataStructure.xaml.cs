@@ -254,6 +254,7 @@ namespace MQTTspBSimulator
                 return;
             }
 
+            deviceIdsSelectedIndex = 0;
             var firstDeviceID = DeviceIdsItemSource[0];
             VariablesItemSource = new ObservableCollection<Variable>(firstDeviceID.DeviceVariables.VariablesList);
 

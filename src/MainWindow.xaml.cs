@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Documents;
-using T.Kernel.Common;
 using T.Library;
 using MQTTspB = T.ProtocolDriver.MQTTspB.Util;
 
@@ -731,12 +730,9 @@ namespace MQTTspBSimulator
                 // passed to PrepareConnect.
                 string config = channelConfig + "\n" + nodeConfig;
                 this.connectionInfo.SetNewSimulatorSettings(this.simulationClass.SimulatorConfig);
-                this.connectionInfo.InitializeMqttConnection();
-
-                // These handlers are attached after InitializeMqttConnection, so an event raised
-                // during that call is not seen here.
                 this.connectionInfo.OnConnected += ConnectionInfo_OnConnected;
                 this.connectionInfo.OnDisconnected += ConnectionInfo_OnDisconnected;
+                this.connectionInfo.InitializeMqttConnection();
 
                 mqttUtilServer = MQTTspB.PrepareConnect(config);
 
@@ -975,7 +971,7 @@ namespace MQTTspBSimulator
             else
             {
                 /* Update internal XML config file in case of cancel */
-                XmlParser.SimulatorConfigFile simulatorConfigFile = SimulationHelper.ParseXmlConfigurationFile(XmlParser.SimulatorConfigFile.TEMP_XML_PATH);
+                Classes.XmlParser.SimulatorConfigFile simulatorConfigFile = SimulationHelper.ParseXmlConfigurationFile(Classes.XmlParser.SimulatorConfigFile.TEMP_XML_PATH);
                 // The file path in use is copied onto the restored settings, so a cancel does not
                 // point the configuration at the temporary file.
                 simulatorConfigFile.ConfigurationFile = this.simulationClass.SimulatorConfig.ConfigurationFile;
@@ -1014,7 +1010,7 @@ namespace MQTTspBSimulator
         /// This method is called whenever there is a "On Disconnect" event from the MQTT spBv1.0 connection.
         /// </summary>
         /// <param name="e">the On Disconnect event created from the MQTT spBv1.0 connection.</param>
-        private void ConnectionInfo_OnDisconnected(MQTTnet.Client.MqttClientDisconnectedEventArgs e)
+        private void ConnectionInfo_OnDisconnected(MQTTnet.MqttClientDisconnectedEventArgs e)
         {
             // This handler runs whenever the broker drops the client, not only on a user
             // disconnect, so the whole session state is reset here.
@@ -1030,7 +1026,7 @@ namespace MQTTspBSimulator
         /// <param name="e">
         /// This is the Successful Connect event created from the MQTT spBv1.0 connection.
         /// </param>
-        private void ConnectionInfo_OnConnected(MQTTnet.Client.MqttClientConnectedEventArgs e)
+        private void ConnectionInfo_OnConnected(MQTTnet.MqttClientConnectedEventArgs e)
         {
             try
             {

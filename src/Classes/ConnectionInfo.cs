@@ -1,4 +1,4 @@
-using MQTTnet.Client;
+using MQTTnet;
 using MQTTspBLibrary;
 using MQTTspBSimulator.Classes.XmlParser;
 using System;

@@ -1,11 +1,9 @@
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using T.Library;
-using MQTTspB.Library;
 using MQTTspBSimulator.Classes.XmlParser;
 using MQTTspBLibrary;
 using MQTTspBLibrary.Com.Cirruslink.Sparkplug.Protobuf;
@@ -346,7 +344,7 @@ namespace MQTTspBSimulator.Classes
                 foreach(var message in arrivedMessages)
                 {
                     string topic = message.Topic;
-                    Payload payload = TMQTTspBClient.GetPayloadFromArraySegment(message.PayloadSegment);
+                    Payload payload = TMQTTspBClient.GetPayloadFromArraySegment(message.Payload);
                     if (payload == null) { continue; }
 
                     bool isnode = topic.IndexOf("/NCMD/", StringComparison.OrdinalIgnoreCase) >= 0;
