@@ -1,9 +1,12 @@
-// Plain stand-in for Syncfusion's SfTreeGrid (the vendor's control is not served): it holds only the
-// members MainWindow uses, lists its items as an ItemsControl does, and draws nothing of its own.
+// Small TreeView-based replacement for Syncfusion's SfTreeGrid (the vendor's control is not served): it
+// holds only the members MainWindow uses, shows each row's Columns as text side by side, and raises
+// NodeExpanded / NodeCollapsed when a row is expanded or collapsed.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.syncfusion.com/wpf", "Syncfusion.UI.Xaml.TreeGrid")]
@@ -16,7 +19,7 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         Auto
     }
 
-    public class SfTreeGrid : ItemsControl
+    public class SfTreeGrid : TreeView
     {
         public string ChildPropertyName { get; set; }
         public bool AutoGenerateColumns { get; set; }
@@ -25,10 +28,48 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public Collection<TreeGridTextColumn> Columns { get; } = new Collection<TreeGridTextColumn>();
         public TreeGridColumnSizer TreeGridColumnSizer { get; } = new TreeGridColumnSizer();
 
-#pragma warning disable CS0067 // never raised: the stand-in shows no nodes to expand or collapse
         public event EventHandler<NodeExpandedEventArgs> NodeExpanded;
         public event EventHandler<NodeCollapsedEventArgs> NodeCollapsed;
-#pragma warning restore CS0067
+
+        public SfTreeGrid()
+        {
+            AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler((sender, e) =>
+                NodeExpanded?.Invoke(this, new NodeExpandedEventArgs { Node = CreateNode((TreeViewItem)e.OriginalSource) })));
+            AddHandler(TreeViewItem.CollapsedEvent, new RoutedEventHandler((sender, e) =>
+                NodeCollapsed?.Invoke(this, new NodeCollapsedEventArgs { Node = CreateNode((TreeViewItem)e.OriginalSource) })));
+        }
+
+        protected override void OnInitialized(EventArgs e)
+        {
+            base.OnInitialized(e);
+
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            foreach (TreeGridTextColumn column in Columns)
+            {
+                var cell = new FrameworkElementFactory(typeof(TextBlock));
+                cell.SetBinding(TextBlock.TextProperty, new Binding(column.MappingName));
+                cell.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 12, 0));
+                row.AppendChild(cell);
+            }
+
+            ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(ChildPropertyName), VisualTree = row };
+        }
+
+        // Only rows that have been shown have containers, so a never-expanded row gets no child nodes.
+        private static TreeNode CreateNode(TreeViewItem item)
+        {
+            var node = new TreeNode { Item = item.DataContext };
+            foreach (object child in item.Items)
+            {
+                if (item.ItemContainerGenerator.ContainerFromItem(child) is TreeViewItem childItem)
+                {
+                    node.ChildNodes.Add(CreateNode(childItem));
+                }
+            }
+
+            return node;
+        }
     }
 
     public class TreeGridTextColumn
@@ -37,6 +78,7 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public string HeaderText { get; set; }
     }
 
+    // Rows size to their text, so there are no column widths to reset or refresh.
     public class TreeGridColumnSizer
     {
         public void ResetAutoCalculationforAllColumns() { }
