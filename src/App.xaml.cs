@@ -88,8 +88,8 @@ namespace MQTTspBSimulator
         /// </summary>
         private void _Application_Startup(string[] args)
         {
-            // Any exception here is logged and nothing else happens, so a failure during startup
-            // leaves the application with no window.
+            // Any exception here is logged and shown, and the application then shuts down, since
+            // no window was opened.
             try
             {
                 //  Configure the Application data common path.
@@ -337,6 +337,8 @@ namespace MQTTspBSimulator
             catch (Exception ex)
             {
                 TException.Log(ex);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown();
             }
         }
         

@@ -18,6 +18,10 @@ namespace MQTTspBSimulator
         /// </summary>
         private ObservableCollection<VariableItem> variables { get; set; }
         private ObservableCollection<NodeItem> nodeIds { get; set; }
+        /// <summary>
+        /// The group whose variables the variables grid shows.
+        /// </summary>
+        private NodeItem shownNodeItem;
 
         public bool DialogOK { get; set; }
         private bool IsCustomLoad;
@@ -97,11 +101,10 @@ namespace MQTTspBSimulator
             if (removedItem != null && removedItem is NodeItem)
             {
                 NodeItem nodeItem = e.RemovedItems.Count > 0 ? (NodeItem)(e.RemovedItems[0]) : null;
-                if (nodeItem != null && nodeItem.IsValid())
+                if (nodeItem != null)
                 {
-                    // A group that is not yet valid (no name, fewer than 1 device, or no
-                    // variables) does not receive the grid's contents. So the first variables
-                    // typed for a new group are not stored on it by this step.
+                    // A group that is not yet valid, such as a new one, receives the grid's
+                    // contents too, so the first variables typed for it are kept.
                     nodeItem.Variables = (this.dataGrid_Variables.ItemsSource as ObservableCollection<VariableItem>).ToList();
                 }
             }
@@ -112,13 +115,15 @@ namespace MQTTspBSimulator
                 return;
             }
             var selecteditem = (NodeItem)item;
-            if (selecteditem == null || !selecteditem.IsValid())
+            // A new group without variables is shown too, with an empty grid to type them in.
+            if (selecteditem == null)
             {
                 return;
             }
             // A fresh copy is bound, so grid edits reach the group only through the copy-back step
             // above or through Ok.
             this.dataGrid_Variables.ItemsSource = new ObservableCollection<VariableItem>(selecteditem.Variables);
+            this.shownNodeItem = selecteditem;
 
         }
 
@@ -157,12 +162,15 @@ namespace MQTTspBSimulator
                 List<NodeItem> nodeItems = nodeIds?.ToList();
                 List<VariableItem> variableItems = variables?.ToList();
 
-                // In custom mode, every group is rebuilt from its stored Variables. Edits still
-                // showing in the variables grid for the selected group are saved only if they were
-                // copied back when the selection changed. Invalid groups and unnamed variables are
-                // dropped.
+                // In custom mode, every group is rebuilt from its stored Variables, after the edits
+                // showing in the variables grid are copied to the group they belong to. Invalid
+                // groups and unnamed variables are dropped.
                 if (IsCustomLoad && nodeItems != null && nodeItems.Count > 0)
                 {
+                    if (shownNodeItem != null && variableItems != null)
+                    {
+                        shownNodeItem.Variables = variableItems;
+                    }
                     /*All group variables need to be saved here prior to save*/
                     string configSectionString = "";
                     string keyValueField = "";
@@ -188,9 +196,8 @@ namespace MQTTspBSimulator
                 }
                 else
                 {
-                    // In default mode, the placeholder is replaced only when at least one variable
-                    // exists. Otherwise the literal placeholder text remains in configFileText and
-                    // is written to the file.
+                    // In default mode, the placeholder is replaced by the variables, or removed when
+                    // none are left.
                     if(variableItems.Count() > 0)
                     {
                         string keyValue = "";
@@ -199,6 +206,10 @@ namespace MQTTspBSimulator
                             keyValue += item.ToString() + "\n";
                         }
                         configFileText = configFileText.Replace(KEYVALUE_PLACEHOLDER, keyValue);
+                    }
+                    else
+                    {
+                        configFileText = configFileText.Replace(KEYVALUE_PLACEHOLDER, "");
                     }
                     
                 }
@@ -267,13 +278,12 @@ namespace MQTTspBSimulator
 
                 //	<section name="General" type="System.Configuration.AppSettingsSection" restartOnExternalChanges="true" requirePermission="true" />
                 string SECTION_TAG = "<section ";
-                // This assumes the line starts with "<section " and ends with " />". If " />" is
-                // missing, LastIndexOf returns -1, Substring throws, and the caller's catch
-                // reports the whole parse as failed.
+                // This assumes the line starts with "<section " and ends with "/>", with or without
+                // a space before it.
                 line = line.Substring(SECTION_TAG.Length);
-                // The "- 1" also drops the character just before " />", which is normally the
+                // The "- 1" also drops the character just before "/>", which is the space or the
                 // closing quote of the last attribute.
-                line = line.Substring(0, line.LastIndexOf(" />") - 1);
+                line = line.Substring(0, line.LastIndexOf("/>") - 1);
                 // Attributes are separated by splitting on spaces, so an attribute value that
                 // contains a space is cut into pieces.
                 line = line.Replace(" ", "|");
@@ -340,9 +350,8 @@ namespace MQTTspBSimulator
                     {
                         var item_ = line_.Substring("value=".Length);
                         item_ = item_.Trim('"');
-                        // This throws if value= comes before key=, because Name is still null
-                        // then. The exception is caught below and the line is skipped.
-                        if (item.Name.Equals("NumberOfDevices", StringComparison.InvariantCultureIgnoreCase) && group != null)
+                        // Name is still null here when value= comes before key=.
+                        if (string.Equals(item.Name, "NumberOfDevices", StringComparison.InvariantCultureIgnoreCase) && group != null)
                         {
                             var number = 0;
                             int.TryParse(item_, out number);
@@ -356,9 +365,8 @@ namespace MQTTspBSimulator
                             item_ = item_.Substring(0, desiredLength);
                         }
                         // The value holds ';'-separated fields such as
-                        // Type=float;Sampling=constant;range=50;90;defaultValue=65. Because the
-                        // split is on ';', a range written as 50;90 keeps only its first number,
-                        // 50.
+                        // Type=float;Sampling=constant;range=50;90;defaultValue=65, where a field
+                        // with no name after range= is the range's second number.
                         var variables = item_.Split(';');
                         foreach (var variable in variables)
                         {
@@ -391,6 +399,10 @@ namespace MQTTspBSimulator
                                 item_ = variable.Substring("defaultValue=".Length);
                                 item_ = item_.Trim('"');
                                 item.DefaultValue = item_;
+                            }
+                            else if (item.Range != null && item.DefaultValue == null)
+                            {
+                                item.Range += ";" + variable;
                             }
                         }
                     }
@@ -514,6 +526,7 @@ namespace MQTTspBSimulator
                 if (nodeIds != null && nodeIds.Count > 0 && nodeIds[0].Variables != null)
                 {
                     variables = nodeIds[0].Variables;
+                    shownNodeItem = nodeIds[0];
                     // Selecting the first group here fires SelectionChanged, which fills the
                     // variables grid from that group's variables.
                     dataGrid_Nodes.SelectedIndex = 0;
@@ -647,9 +660,8 @@ namespace MQTTspBSimulator
         }
 
         /// <summary>
-        /// Type and Sampling are written from their enums, so any type other than int or double is
-        /// saved as "string", and any sampling other than "variable" is saved as "constant". For
-        /// example, Type=float is saved as Type=string.
+        /// Type is written as it was given, such as float, or as "string" when none was. Sampling
+        /// is written from its enum, so any sampling other than "variable" is saved as "constant".
         /// </summary>
         public override string ToString()
         {
@@ -658,7 +670,7 @@ namespace MQTTspBSimulator
             string basecode = "\t\t";
             basecode += "<add key=\"" + this.Name + "\" ";
             basecode += "value=\"";
-            basecode += "Type=" + FromTypeEnumToString(this.EnumType) + ";";
+            basecode += "Type=" + (this.Type ?? FromTypeEnumToString(this.EnumType)) + ";";
             basecode += "Sampling=" + FromSamplingEnumToString(this.SamplingEnum) + ";";
             basecode += "range=" + this.Range + ";";
             basecode += "defaultValue=" + this.DefaultValue + "\"";

@@ -30,7 +30,7 @@ namespace MQTTspBSimulator
 
                 if (groupID != null && deviceIdsItemSource != null)
                 {
-                    groupID.NodeIDs.NodeIDsList = new List<NodeID>(nodeIdsItemSource.ToList());
+                    groupID.NodeIDs = new NodeIDs() { NodeIDsList = new List<NodeID>(nodeIdsItemSource.ToList()) };
                 }
 
                 NotifyPropertyChanged("NodeIdsItemSource");
@@ -50,9 +50,11 @@ namespace MQTTspBSimulator
 
                 deviceIdsItemSource = value;
 
-                if (groupID != null && deviceIdsItemSource != null)
+                // With no node selected, as after removing the last one, there is no node to write
+                // to. A node or device read without its DeviceIDs or Variables element gets one.
+                if (groupID != null && deviceIdsItemSource != null && NodeIdsSelectedIndex >= 0)
                 {
-                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs.DeviceIDsList = new List<DeviceID>(deviceIdsItemSource.ToList());
+                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs = new DeviceIDs() { DeviceIDsList = new List<DeviceID>(deviceIdsItemSource.ToList()) };
                 }
 
                 NotifyPropertyChanged("DeviceIdsItemSource");
@@ -70,9 +72,9 @@ namespace MQTTspBSimulator
 
                 variablesItemSource = value;
 
-                if (groupID != null && variablesItemSource != null)
+                if (groupID != null && variablesItemSource != null && NodeIdsSelectedIndex >= 0 && deviceIdsSelectedIndex >= 0)
                 {
-                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs.DeviceIDsList[deviceIdsSelectedIndex].DeviceVariables.VariablesList = new List<Variable>(variablesItemSource.ToList());
+                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs.DeviceIDsList[deviceIdsSelectedIndex].DeviceVariables = new Variables() { VariablesList = new List<Variable>(variablesItemSource.ToList()) };
                 }
 
                 NotifyPropertyChanged("VariablesItemSource");
@@ -90,7 +92,7 @@ namespace MQTTspBSimulator
                     if (NodeIdsItemSource == null) { return; }
 
                     var slecetedNodeID = NodeIdsItemSource[NodeIdsSelectedIndex];
-                    DeviceIdsItemSource = new ObservableCollection<DeviceID>(slecetedNodeID.DeviceIDs.DeviceIDsList);
+                    DeviceIdsItemSource = new ObservableCollection<DeviceID>(slecetedNodeID.GetDeviceIdList());
 
                     if(DeviceIdsItemSource.Count > 0)
                     {
@@ -103,7 +105,7 @@ namespace MQTTspBSimulator
                     if (DeviceIdsItemSource == null) { return; }
 
                     var selectedDeviceID = DeviceIdsItemSource[DeviceIdsSelectedIndex];
-                    VariablesItemSource = new ObservableCollection<Variable>(selectedDeviceID.DeviceVariables.VariablesList);
+                    VariablesItemSource = new ObservableCollection<Variable>(selectedDeviceID.GetVariables());
 
                     if(VariablesItemSource.Count > 0)
                     {
@@ -247,7 +249,7 @@ namespace MQTTspBSimulator
             nodeIdsSelectedIndex = 0;
             var firstNodeID = NodeIdsItemSource[0];
 
-            DeviceIdsItemSource = new ObservableCollection<DeviceID>(firstNodeID.DeviceIDs.DeviceIDsList);
+            DeviceIdsItemSource = new ObservableCollection<DeviceID>(firstNodeID.GetDeviceIdList());
 
             if (DeviceIdsItemSource == null || DeviceIdsItemSource.Count < 1)
             {
@@ -256,7 +258,7 @@ namespace MQTTspBSimulator
 
             deviceIdsSelectedIndex = 0;
             var firstDeviceID = DeviceIdsItemSource[0];
-            VariablesItemSource = new ObservableCollection<Variable>(firstDeviceID.DeviceVariables.VariablesList);
+            VariablesItemSource = new ObservableCollection<Variable>(firstDeviceID.GetVariables());
 
             lastNodeIdSeed = NodeIdsItemSource.Count + 1;
             lastDeviceIdSeed = DeviceIdsItemSource.Count + 1;
@@ -429,10 +431,15 @@ namespace MQTTspBSimulator
 
         private void Button_OK_Click(object sender, RoutedEventArgs e)
         {
-            groupID.NodeIDs.NodeIDsList = NodeIdsItemSource.ToList();
+            // A configuration without payload settings has no group to edit, and a group may have
+            // no NodeIDs element.
+            if (groupID != null)
+            {
+                groupID.NodeIDs = new NodeIDs() { NodeIDsList = NodeIdsItemSource.ToList() };
 
-            // Replace the original GroupID.
-            SimulatorConfigFile.PayloadSettings.GroupID = groupID;
+                // Replace the original GroupID.
+                SimulatorConfigFile.PayloadSettings.GroupID = groupID;
+            }
             
             DialogResult = true;
             Close();

@@ -465,21 +465,20 @@ namespace MQTTspBSimulator
                         _messagesSent += simulationClass.SimulatorConfig.GetTotalNumberOfDevices();
                     }
                 }
-                catch { }
+                catch (Exception ex) { ConnectionInfo_OnLogMessage(ex.Message); }
 
                 // The one-second pause sets the continuous publish rate. It sits outside the try
                 // block, so a failing publish also waits a second instead of spinning.
                 System.Threading.Thread.Sleep(1000);
-                // The progress state is always true, so the "Not connected" branch in
-                // WorkerMqtt_ProgressChanged is never taken from here.
-                worker.ReportProgress(0, true);
+                // The progress state is the connection's, so a lost link shows "Not connected".
+                worker.ReportProgress(0, connectionInfo.IsConnected());
             }
 
             _workerIsBusy = false;
 
             // Both exits from the loop come from a cancellation request, so the run is reported as
             // cancelled even after a single sample. RunWorkerCompleted re-enables publishing
-            // either way.
+            // either way while connected.
             e.Cancel = true;
         }
 
@@ -504,13 +503,13 @@ namespace MQTTspBSimulator
         }
 
         /// <summary>
-        /// When the publish data BG thread is completed, we enable the start publish data button.
+        /// When the publish data BG thread is completed, we enable the start publish data button if still connected.
         /// </summary>
         /// <param name="sender">The publish data BG</param>
         /// <param name="e">n/a</param>
         private void WorkerMqtt_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            CanPublishData = true;
+            CanPublishData = IsConnected;
         }
 
         private void WorkerReadVariable_DoWork(object sender, DoWorkEventArgs e)
@@ -663,6 +662,13 @@ namespace MQTTspBSimulator
 
         private void WorkerReadVariable_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A connect that came while the cancelled reader was finishing found it busy, so the
+            // reader starts again here.
+            if (IsConnected && !this.readVariableWorkerIsBusy)
+            {
+                this.readVariableWorkerIsBusy = true;
+                this.readVariableWorker.RunWorkerAsync();
+            }
         }
 
         /// <summary>
@@ -707,6 +713,9 @@ namespace MQTTspBSimulator
                     simulationClass = new SimulationHelper(random, this.customConfigFile);
                 }
 
+                // Connections left from a dropped session still try to reconnect; they are released
+                // before new ones are made.
+                this.connectionInfo?.DisposeConnection();
                 this.connectionInfo = new ConnectionInfo(this.simulationClass);
                 this.connectionInfo.OnLogMessage += ConnectionInfo_OnLogMessage;
 
@@ -908,7 +917,9 @@ namespace MQTTspBSimulator
         /// </summary>
         private void DisposeVariables(bool isShutdown = true)
         {
-            if (this.connectionInfo != null && this.connectionInfo.IsConnected())
+            // At shutdown the connections are released even when the broker dropped them, since
+            // their workers keep trying to reconnect.
+            if (this.connectionInfo != null && (isShutdown || this.connectionInfo.IsConnected()))
             {
                 this.connectionInfo.DisposeConnection();
             }
@@ -1209,7 +1220,8 @@ namespace MQTTspBSimulator
                 {
                     foreach (TreeGridObject attributeParent in parentsAttributesToRequest)
                     {
-                        parentsWithAttributesToRequestRead.Remove(attributeParent);
+                        lock (parentsWithAttributesToRequestRead)
+                            parentsWithAttributesToRequestRead.Remove(attributeParent);
                     }
                 }
 
@@ -1427,7 +1439,8 @@ namespace MQTTspBSimulator
             // prevents duplicates.
             if (parentWithChildren && !parentsWithAttributesToRequestRead.Contains(currentItem))
             {
-                parentsWithAttributesToRequestRead.Add(currentItem);
+                lock (parentsWithAttributesToRequestRead)
+                    parentsWithAttributesToRequestRead.Add(currentItem);
             }
 
             // The watched parent is added before its children are replaced. The reader's snapshot
@@ -1472,7 +1485,8 @@ namespace MQTTspBSimulator
                         // leaves were never loaded into tree nodes stays in the watch list.
                         if (parentsWithAttributesToRequestRead.Contains(childGridObject.Parent))
                         {
-                            parentsWithAttributesToRequestRead.Remove(childGridObject.Parent);
+                            lock (parentsWithAttributesToRequestRead)
+                                parentsWithAttributesToRequestRead.Remove(childGridObject.Parent);
                         }
                     }
                 }

@@ -50,6 +50,23 @@ namespace MQTTspBSimulator.Tests
         }
 
         [Fact]
+        public void WithoutAFilePathTheConfigurationIsSavedToTheDefaultFile()
+        {
+            ProductPaths.PreparePaths(ProductInfo.ProductName, ProductInfo.FullVersionOutput);
+            string file = CopyOfShippedFile();
+            SimulatorConfigFile config = SimulationHelper.ParseXmlConfigurationFile(file);
+            File.Delete(file);
+            config.ConfigurationFile = null;
+            config.ConnectionParameters.BrokerUrl = "saved.local";
+
+            config.SaveXmlConfigurationFile();
+
+            string defaultFile = ProductPaths.ToolsSettings + "MQTTspBSimulator.config.xml";
+            Assert.Equal("saved.local", SimulationHelper.ParseXmlConfigurationFile(defaultFile)?.GetBrokerUrl());
+            File.Delete(defaultFile);
+        }
+
+        [Fact]
         public void MissingFileLeavesNoConfiguration()
         {
             var helper = new SimulationHelper(new Random(1), Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.xml"));
@@ -125,6 +142,14 @@ namespace MQTTspBSimulator.Tests
                 text.SimulateNewValue(random);
                 Assert.Equal(6, ((string)text.Value).Length);
             }
+        }
+
+        [Fact]
+        public void EditedVariableIsWrittenBackWithItsTypeAndRange()
+        {
+            var item = new VariableItem("Reactor_Temp", "float", "50;90", "constant", "65");
+
+            Assert.Equal("<add key=\"Reactor_Temp\" value=\"Type=float;Sampling=constant;range=50;90;defaultValue=65\" />", item.ToString().Trim());
         }
 
         [Fact]

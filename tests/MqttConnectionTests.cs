@@ -24,7 +24,8 @@ namespace MQTTspBSimulator.Tests
     /// </summary>
     public class MqttConnectionTests : IAsyncLifetime
     {
-        // D2 has no variables and comes first, so a DBIRTH for it would arrive before D1's.
+        // D2 has no variables and comes first, so a DBIRTH for it would arrive before D1's; D3 is a
+        // second device with a variable.
         private const string CONFIGURATION = @"<MQTTspBSimulator>
   <ConnectionParameters><BrokerUrl>127.0.0.1</BrokerUrl><BrokerPort>{0}</BrokerPort><UserName></UserName><Password></Password></ConnectionParameters>
   <PayloadSettings><GroupID Name=""G""><NodeIDs><NodeID Name=""N""><DeviceIDs>
@@ -35,6 +36,7 @@ namespace MQTTspBSimulator.Tests
       <Variable Name=""Port"" Type=""integer"" VariationFlag=""true"" Min=""10"" Max=""35"" InitialValue=""20"" />
       <Variable Name=""State"" Type=""boolean"" VariationFlag=""true"" InitialValue=""true"" />
     </Variables></DeviceID>
+    <DeviceID Name=""D3""><Variables><Variable Name=""Level"" Type=""integer"" VariationFlag=""false"" InitialValue=""1"" /></Variables></DeviceID>
   </DeviceIDs></NodeID></NodeIDs></GroupID></PayloadSettings>
 </MQTTspBSimulator>";
 
@@ -117,6 +119,12 @@ namespace MQTTspBSimulator.Tests
             throw new TimeoutException($"No message on {topic}");
         }
 
+        private List<string> TopicsWithin(int milliseconds)
+        {
+            Thread.Sleep(milliseconds);
+            return received.Select(message => message.Topic).ToList();
+        }
+
         private static Dictionary<string, Metric> Metrics(Payload payload) => payload.Metric.ToDictionary(m => m.Name);
 
         [Fact]
@@ -179,11 +187,27 @@ namespace MQTTspBSimulator.Tests
             WaitFor("spBv1.0/G/DBIRTH/N/D1");
 
             Assert.True(connection.PublishDeathPayloads().IsValid);
-            WaitFor("spBv1.0/G/DDEATH/N/D1");
-            WaitFor("spBv1.0/G/NDEATH/N");
             connection.Disconnect();
 
             Assert.False(connection.IsConnected());
+            Assert.Equal(new[] { "spBv1.0/G/DDEATH/N/D1", "spBv1.0/G/DDEATH/N/D3", "spBv1.0/G/NDEATH/N" },
+                         TopicsWithin(500).Where(topic => topic.Contains("DEATH")));
+        }
+
+        [Fact]
+        public async Task DroppedLinkIsResyncedWithOneSetOfBirths()
+        {
+            Connect(port);
+            WaitFor("spBv1.0/G/DBIRTH/N/D3");
+
+            foreach (var client in await broker.GetClientsAsync())
+                if (client.Id.StartsWith("MQTTspB_ClientSimulator_"))
+                    await client.DisconnectAsync(new MqttServerClientDisconnectOptions());
+
+            var topics = TopicsWithin(3500);
+            Assert.Single(topics, topic => topic == "spBv1.0/G/NBIRTH/N");
+            Assert.Single(topics, topic => topic == "spBv1.0/G/DBIRTH/N/D1");
+            Assert.True(connection.IsConnected());
         }
 
         [Fact]

@@ -61,10 +61,10 @@ namespace MQTTspBSimulator.Classes
             {// Publish Node Death Certificates for All Nodes Connected
                 PublishDeathMessages();
 
-                // Terminate Client Connections
+                // Terminate Client Connections; Disconnect also stops the worker of a connection
+                // whose link dropped and which is still trying to reconnect.
                 foreach (MqttConnection conn in mqttConnections)
-                    if (conn.IsConnected())
-                        conn.Disconnect();
+                    conn.Disconnect();
 
                 // Terminate Simulation Reference
                 if (SimulationClass != null)

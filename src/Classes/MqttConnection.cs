@@ -27,6 +27,7 @@ namespace MQTTspBSimulator.Classes
         public event MessageReceivedAsync OnMessageReceived;
 
         private bool canStartThread = true;
+        private bool handlersAdded;
         public List<MqttApplicationMessage> arrivedMessages {get;set; }
         public TMQTTspBClient tmqttClient { get; set; }
         public NodeID nodeID { get; set; }
@@ -65,40 +66,46 @@ namespace MQTTspBSimulator.Classes
         {
             if (tmqttClient == null)
                 return;
-            // Handlers are added on every Connect call, and PublishPendingMessages calls Connect
-            // again when the link is down, so repeated reconnects stack duplicate handlers.
-            tmqttClient.OnConnected += delegate (MqttClientConnectedEventArgs e)
+            // Handlers are added on the first Connect call only, since PublishPendingMessages calls
+            // Connect again when the link is down.
+            if (!handlersAdded)
             {
-                // Subscribing before birth lets rebirth commands sent in reply to the birth be
-                // received.
-                TValidationResult result = SubscribeToRebirthTopics();
-                if (!result.IsValid)
-                    OnLogMessage?.Invoke(result.Error);
+                handlersAdded = true;
+                tmqttClient.OnConnected += delegate (MqttClientConnectedEventArgs e)
+                {
+                    // Subscribing before birth lets rebirth commands sent in reply to the birth be
+                    // received.
+                    TValidationResult result = SubscribeToRebirthTopics();
+                    if (!result.IsValid)
+                        OnLogMessage?.Invoke(result.Error);
 
-                result = PublishBirthPayloads();
-                if (!result.IsValid)
-                    OnLogMessage?.Invoke(result.Error);
+                    result = PublishBirthPayloads();
+                    if (!result.IsValid)
+                        OnLogMessage?.Invoke(result.Error);
 
-                // The thread is started only on the first connect; canStartThread is reset to true
-                // only by Disconnect.
-                if (canStartThread)
-                { 
-                    // After Publishing NBIRTH and DBIRTH
-                    InitializeThread();
-                    canStartThread = false;
-                }
-                OnConnected?.Invoke(e);
-            };
-            tmqttClient.OnDisconnected += delegate (MqttClientDisconnectedEventArgs e)
-            {
-                StopThread();
-                OnDisconnected?.Invoke(e);
-            };
-            tmqttClient.OnMessageReceived += delegate (MqttApplicationMessageReceivedEventArgs e)
-            {
-                arrivedMessages.Add(e.ApplicationMessage);
-                OnMessageReceived?.Invoke(e);
-            };
+                    // The thread is started only on the first connect; canStartThread is reset to
+                    // true only by Disconnect.
+                    if (canStartThread)
+                    { 
+                        // After Publishing NBIRTH and DBIRTH
+                        InitializeThread();
+                        canStartThread = false;
+                    }
+                    OnConnected?.Invoke(e);
+                };
+                // The worker thread keeps running when the link drops, so it can reconnect and
+                // resync; Disconnect stops it.
+                tmqttClient.OnDisconnected += delegate (MqttClientDisconnectedEventArgs e)
+                {
+                    OnDisconnected?.Invoke(e);
+                };
+                tmqttClient.OnMessageReceived += delegate (MqttApplicationMessageReceivedEventArgs e)
+                {
+                    lock (arrivedMessages)
+                        arrivedMessages.Add(e.ApplicationMessage);
+                    OnMessageReceived?.Invoke(e);
+                };
+            }
 
             TValidationResult res = tmqttClient.Connect();
             if (!res.IsValid)
@@ -164,11 +171,12 @@ namespace MQTTspBSimulator.Classes
             TValidationResult result2 = TValidationResult.ValidResult;
             foreach (var deviceId in listOfDeviceIds)
             {
-                // Each call also publishes NDEATH, so a node with N devices sends NDEATH N times
-                // and none when it has no devices.
                 TValidationResult result = PublishDEATHPayload(groupID.Name, nodeID.Name, deviceId.Name);
                 if (!result.IsValid) { result2 = result; }
             }
+            // NDEATH is sent once, after the devices' DDEATH, also for a node without devices.
+            TValidationResult nodeResult = PublishDEATHPayload(groupID.Name, nodeID.Name, null);
+            if (!nodeResult.IsValid) { result2 = nodeResult; }
             return result2;
         }
 
@@ -189,9 +197,8 @@ namespace MQTTspBSimulator.Classes
             if (tmqttClient == null)
                 return new TValidationResult(false, "Failed to Subscribe to Node Rebirth - TMQTTspBClient Instance is null");
 
-            // Subscribes to NCMD for every node in the group, so one node's rebirth command makes
-            // all nodes of the group rebirth.
-            string topic = "spBv1.0/" + groupId + "/NCMD/#";
+            // Subscribes to this node's NCMD only, so another node's rebirth command is not taken.
+            string topic = "spBv1.0/" + groupId + "/NCMD/" + nodeID.Name;
             TValidationResult result = tmqttClient.SubscribeToTopic(topic);
 
             return result;
@@ -246,11 +253,12 @@ namespace MQTTspBSimulator.Classes
                 return new TValidationResult(false, "Failed to Publish DEATH Payload - TMQTTspBClient Instance is null");
 
             // The "will" message doesn't get published to the broker when explicitly disconnected, so we have to publish it ourselves.
-            // Publish DDEATH
+            // Publish DDEATH for a device, or NDEATH when no device is given
             string pubtopic = "spBv1.0/" + groupId + "/DDEATH/" + nodeId + "/" + deviceId;
             Payload payload = new Payload();
             TopicAndPayload topicAndPayload = new TopicAndPayload(pubtopic, payload);
-            tmqttClient.PublishDDEATHPayload(topicAndPayload);
+            if (deviceId != null)
+                return tmqttClient.PublishDDEATHPayload(topicAndPayload);
 
             // Publish NDEATH
             pubtopic = "spBv1.0/" + groupId + "/NDEATH/" + nodeId;
@@ -329,16 +337,15 @@ namespace MQTTspBSimulator.Classes
                     // Publish Payload if Avaliable
                     PublishPendingMessages();
                 }
-                catch(Exception) {}
+                catch(Exception exp) { OnLogMessage?.Invoke(exp.Message); }
                 finally { Thread.Sleep(1000); }
             }
         }
 
         private void ProcessArrivedMessages()
         {
-            // The lock covers processing and clearing, but the receive handler adds without
-            // locking, so a message arriving during the loop can break the enumeration and is
-            // dropped by the catch.
+            // The lock covers processing and clearing, and the receive handler adds under the same
+            // lock.
             lock(arrivedMessages)
             {
                 foreach(var message in arrivedMessages)

@@ -32,17 +32,15 @@ namespace MQTTspBSimulator.Classes.XmlParser
             try
             {
                 var serializer = new XmlSerializer(typeof(SimulatorConfigFile));
-                // Without a file path the configuration is written into the embedded
-                // ConfigurationFile.xml resource stream instead of to disk.
+                // Without a file path the configuration is written to the default
+                // MQTTspBSimulator.config.xml in the common tools settings folder, where the
+                // application looks for it at startup.
                 bool autoDef = string.IsNullOrEmpty(this.ConfigurationFile);
                 lock (fileAccessLock)
                 {
                     if (autoDef)
                     {
-                        var resName = Assembly.GetExecutingAssembly().GetManifestResourceNames()
-                        .Single(str => str.EndsWith("ConfigurationFile.xml"));
-
-                        using (Stream textWriter = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName))
+                        using (Stream textWriter = File.Create(ProductPaths.ToolsSettings + "MQTTspBSimulator.config.xml"))
                             serializer.Serialize(textWriter, this);
                         return;
                     }
