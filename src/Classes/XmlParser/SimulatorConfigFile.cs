@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using T.Library;
 using System.IO;
-using System.Linq;
 using System;
-using System.Reflection;
 
 namespace MQTTspBSimulator.Classes.XmlParser
 {
@@ -35,17 +33,10 @@ namespace MQTTspBSimulator.Classes.XmlParser
                 // Without a file path the configuration is written to the default
                 // MQTTspBSimulator.config.xml in the common tools settings folder, where the
                 // application looks for it at startup.
-                bool autoDef = string.IsNullOrEmpty(this.ConfigurationFile);
+                string file = string.IsNullOrEmpty(this.ConfigurationFile) ? ProductPaths.ToolsSettings + "MQTTspBSimulator.config.xml" : this.ConfigurationFile;
                 lock (fileAccessLock)
                 {
-                    if (autoDef)
-                    {
-                        using (Stream textWriter = File.Create(ProductPaths.ToolsSettings + "MQTTspBSimulator.config.xml"))
-                            serializer.Serialize(textWriter, this);
-                        return;
-                    }
-
-                    using (TextWriter writer = new StreamWriter(this.ConfigurationFile))
+                    using (TextWriter writer = new StreamWriter(file))
                         serializer.Serialize(writer, this);
                 }
             }
