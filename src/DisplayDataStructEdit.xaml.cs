@@ -288,15 +288,15 @@ namespace MQTTspBSimulator
                 // contains a space is cut into pieces.
                 line = line.Replace(" ", "|");
                 var items = line.Split('|');
-                foreach (var line_ in items)
+                foreach (var attribute in items)
                 {
                     if (
-                        line_.StartsWith("name=", StringComparison.InvariantCultureIgnoreCase)
+                        attribute.StartsWith("name=", StringComparison.InvariantCultureIgnoreCase)
                     )
                     {
-                        var item_ = line_.Substring("name=".Length);
-                        item_ = item_.Trim('"');
-                        item.Name = item_;
+                        var attributeValue = attribute.Substring("name=".Length);
+                        attributeValue = attributeValue.Trim('"');
+                        item.Name = attributeValue;
                         return item;
                     }
 
@@ -336,73 +336,73 @@ namespace MQTTspBSimulator
                 // containing a space, loses everything after the first space.
                 line = line.Replace(" ", "|");
                 var items = line.Split('|');
-                foreach (var line_ in items)
+                foreach (var attribute in items)
                 {
                     if (
-                    line_.StartsWith("key=", StringComparison.InvariantCultureIgnoreCase)
+                    attribute.StartsWith("key=", StringComparison.InvariantCultureIgnoreCase)
                     )
                     {
-                        var item_ = line_.Substring("key=".Length);
-                        item_ = item_.Trim('"');
-                        item.Name = item_;
+                        var attributeValue = attribute.Substring("key=".Length);
+                        attributeValue = attributeValue.Trim('"');
+                        item.Name = attributeValue;
                     }
-                    else if (line_.StartsWith("value=", StringComparison.InvariantCultureIgnoreCase))
+                    else if (attribute.StartsWith("value=", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var item_ = line_.Substring("value=".Length);
-                        item_ = item_.Trim('"');
+                        var attributeValue = attribute.Substring("value=".Length);
+                        attributeValue = attributeValue.Trim('"');
                         // Name is still null here when value= comes before key=.
                         if (string.Equals(item.Name, "NumberOfDevices", StringComparison.InvariantCultureIgnoreCase) && group != null)
                         {
                             var number = 0;
-                            int.TryParse(item_, out number);
+                            int.TryParse(attributeValue, out number);
                             group.NumberOfDevices = number > 0 ? number : 1;
                             return null;
                         }
-                        endIndex = item_.LastIndexOf("/>");
+                        endIndex = attributeValue.LastIndexOf("/>");
                         if (endIndex >= 0)
                         {
-                            int desiredLength = item_.Length - (item_.Length - endIndex);
-                            item_ = item_.Substring(0, desiredLength);
+                            int desiredLength = attributeValue.Length - (attributeValue.Length - endIndex);
+                            attributeValue = attributeValue.Substring(0, desiredLength);
                         }
                         // The value holds ';'-separated fields such as
                         // Type=float;Sampling=constant;range=50;90;defaultValue=65, where a field
                         // with no name after range= is the range's second number.
-                        var variables = item_.Split(';');
-                        foreach (var variable in variables)
+                        var valueFields = attributeValue.Split(';');
+                        foreach (var valueField in valueFields)
                         {
-                            if (variable.StartsWith("Type=", StringComparison.InvariantCultureIgnoreCase))
+                            if (valueField.StartsWith("Type=", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                item_ = item_.Trim('"');
-                                item_ = variable.Substring("Type=".Length);
-                                item.Type = item_;
+                                attributeValue = attributeValue.Trim('"');
+                                attributeValue = valueField.Substring("Type=".Length);
+                                item.Type = attributeValue;
                             }
                             else if (
-                                variable.StartsWith("Sampling=", StringComparison.InvariantCultureIgnoreCase)
+                                valueField.StartsWith("Sampling=", StringComparison.InvariantCultureIgnoreCase)
                             )
                             {
-                                item_ = variable.Substring("Sampling=".Length);
-                                item_ = item_.Trim('"');
-                                item.Sampling = item_;
+                                attributeValue = valueField.Substring("Sampling=".Length);
+                                attributeValue = attributeValue.Trim('"');
+                                item.Sampling = attributeValue;
                             }
                             else if (
-                                variable.StartsWith("range=", StringComparison.InvariantCultureIgnoreCase)
+                                valueField.StartsWith("range=", StringComparison.InvariantCultureIgnoreCase)
                             )
                             {
-                                item_ = variable.Substring("range=".Length);
-                                item_ = item_.Trim('"');
-                                item.Range = item_;
+                                attributeValue = valueField.Substring("range=".Length);
+                                attributeValue = attributeValue.Trim('"');
+                                item.Range = attributeValue;
                             }
                             else if (
-                                variable.StartsWith("defaultValue=", StringComparison.InvariantCultureIgnoreCase)
+                                valueField.StartsWith("defaultValue=", StringComparison.InvariantCultureIgnoreCase)
                             )
                             {
-                                item_ = variable.Substring("defaultValue=".Length);
-                                item_ = item_.Trim('"');
-                                item.DefaultValue = item_;
+                                attributeValue = valueField.Substring("defaultValue=".Length);
+                                attributeValue = attributeValue.Trim('"');
+                                item.DefaultValue = attributeValue;
                             }
                             else if (item.Range != null && item.DefaultValue == null)
                             {
-                                item.Range += ";" + variable;
+                                item.Range += ";" + valueField;
                             }
                         }
                     }
@@ -429,7 +429,7 @@ namespace MQTTspBSimulator
             {
                 List<VariableItem> variableList = new List<VariableItem>();
                 configFileText = "";
-                string nodeValuseString = "";
+                string nodeValuesString = "";
                 bool afterAppSettings = false;
                 bool configSectionFound = false;
                 bool placeholderAdded = false;
@@ -441,7 +441,7 @@ namespace MQTTspBSimulator
                         if (String.IsNullOrEmpty(line)) continue;
                         if (afterAppSettings)
                         {
-                            nodeValuseString += line + "\n";
+                            nodeValuesString += line + "\n";
                         }
                         else if (line.Contains("configSections"))
                         {
@@ -466,7 +466,7 @@ namespace MQTTspBSimulator
                         }
                         else if (configSectionFound & placeholderAdded)
                         {
-                            nodeValuseString += line + "\n";
+                            nodeValuesString += line + "\n";
                             configFileText += KEYVALUE_PLACEHOLDER + "\n";
                             configFileText += "</configuration>";
                             afterAppSettings = true;
@@ -479,7 +479,7 @@ namespace MQTTspBSimulator
 
                     bool detected = false;
                     bool secondRun = false;
-                    var lines = nodeValuseString.Split('\n');
+                    var lines = nodeValuesString.Split('\n');
                     // For each group, the lines between its opening tag and its closing tag are
                     // parsed. The first tag seen turns parsing on, the second turns it off, and
                     // the loop stops at the next line.
@@ -506,15 +506,15 @@ namespace MQTTspBSimulator
 
                             if (detected && !secondRun)
                             {
-                                var temp = node.Variables;
-                                if (temp == null)
-                                    temp = new List<VariableItem>();
+                                var nodeVariables = node.Variables;
+                                if (nodeVariables == null)
+                                    nodeVariables = new List<VariableItem>();
                                 var item = ParseKeyValuePair(nodeLine, node);
-                                if (item != null && !temp.Contains(item))
+                                if (item != null && !nodeVariables.Contains(item))
                                 {
-                                    temp.Add(item);
+                                    nodeVariables.Add(item);
                                 }
-                                node.Variables = temp;
+                                node.Variables = nodeVariables;
                             }
                         }
                         detected = false;

@@ -81,25 +81,25 @@ namespace MQTTspBSimulator
             }
         }
 
-        private enum eSelectedColletionType { NodeIds, DeviceIds, Variables }
-        private void UpdateVisuals(eSelectedColletionType selectedColletionType)
+        private enum eSelectedCollectionType { NodeIds, DeviceIds, Variables }
+        private void UpdateVisuals(eSelectedCollectionType selectedCollectionType)
         {
             try
             {
-                if(selectedColletionType == eSelectedColletionType.NodeIds)
+                if(selectedCollectionType == eSelectedCollectionType.NodeIds)
                 {
                     if (NodeIdsSelectedIndex < 0) { return; }
                     if (NodeIdsItemSource == null) { return; }
 
-                    var slecetedNodeID = NodeIdsItemSource[NodeIdsSelectedIndex];
-                    DeviceIdsItemSource = new ObservableCollection<DeviceID>(slecetedNodeID.GetDeviceIdList());
+                    var selectedNodeID = NodeIdsItemSource[NodeIdsSelectedIndex];
+                    DeviceIdsItemSource = new ObservableCollection<DeviceID>(selectedNodeID.GetDeviceIdList());
 
                     if(DeviceIdsItemSource.Count > 0)
                     {
                         DeviceIdsSelectedIndex = 0;
                     }
                 }
-                else if (selectedColletionType == eSelectedColletionType.DeviceIds)
+                else if (selectedCollectionType == eSelectedCollectionType.DeviceIds)
                 {
                     if (DeviceIdsSelectedIndex < 0) { return; }
                     if (DeviceIdsItemSource == null) { return; }
@@ -129,7 +129,7 @@ namespace MQTTspBSimulator
 
                 nodeIdsSelectedIndex = value;
 
-                UpdateVisuals(eSelectedColletionType.NodeIds);
+                UpdateVisuals(eSelectedCollectionType.NodeIds);
 
                 NotifyPropertyChanged("NodeIdsSelectedIndex");
             }
@@ -147,7 +147,7 @@ namespace MQTTspBSimulator
                 deviceIdsLastSelectedIndex = deviceIdsSelectedIndex;
                 deviceIdsSelectedIndex = value;
 
-                UpdateVisuals(eSelectedColletionType.DeviceIds);
+                UpdateVisuals(eSelectedCollectionType.DeviceIds);
 
                 NotifyPropertyChanged("DeviceIdsSelectedIndex");
             }
@@ -163,7 +163,7 @@ namespace MQTTspBSimulator
 
                 variableSelectedIndex = value;
 
-                UpdateVisuals(eSelectedColletionType.Variables);
+                UpdateVisuals(eSelectedCollectionType.Variables);
 
                 NotifyPropertyChanged("VariableSelectedIndex");
             }
@@ -286,22 +286,22 @@ namespace MQTTspBSimulator
 
         private void Button_Remove_Node_Click(object sender, RoutedEventArgs e)
         {
-            var slectedIndex = NodeIdsSelectedIndex;
+            var selectedIndex = NodeIdsSelectedIndex;
 
-            if (slectedIndex < 0) { return; }
-            if (slectedIndex >= NodeIdsItemSource.Count) { return; }
+            if (selectedIndex < 0) { return; }
+            if (selectedIndex >= NodeIdsItemSource.Count) { return; }
 
             var nodeIdList = NodeIdsItemSource.ToList();
-            nodeIdList.RemoveAt(slectedIndex);
+            nodeIdList.RemoveAt(selectedIndex);
 
             NodeIdsItemSource = new ObservableCollection<NodeID>(nodeIdList);
 
-            if (NodeIdsItemSource.Count > slectedIndex) { }
-            else { slectedIndex--; }
+            if (NodeIdsItemSource.Count > selectedIndex) { }
+            else { selectedIndex--; }
 
-            if (slectedIndex < 0 && NodeIdsItemSource.Count > 0) { slectedIndex = 0; }
+            if (selectedIndex < 0 && NodeIdsItemSource.Count > 0) { selectedIndex = 0; }
 
-            NodeIdsSelectedIndex = slectedIndex;
+            NodeIdsSelectedIndex = selectedIndex;
         }
 
         private void Button_Rename_Node_Click(object sender, RoutedEventArgs e)
@@ -347,22 +347,22 @@ namespace MQTTspBSimulator
 
         private void Button_Remove_Device_Click(object sender, RoutedEventArgs e)
         {
-            var slectedIndex = DeviceIdsSelectedIndex;
+            var selectedIndex = DeviceIdsSelectedIndex;
 
-            if (slectedIndex < 0) { return; }
-            if (slectedIndex >= DeviceIdsItemSource.Count) { return; }
+            if (selectedIndex < 0) { return; }
+            if (selectedIndex >= DeviceIdsItemSource.Count) { return; }
 
             var deviceIdsList = DeviceIdsItemSource.ToList();
-            deviceIdsList.RemoveAt(slectedIndex);
+            deviceIdsList.RemoveAt(selectedIndex);
 
             DeviceIdsItemSource = new ObservableCollection<DeviceID>(deviceIdsList);
 
-            if (DeviceIdsItemSource.Count > slectedIndex) { }
-            else { slectedIndex--; }
+            if (DeviceIdsItemSource.Count > selectedIndex) { }
+            else { selectedIndex--; }
 
-            if (slectedIndex < 0 && DeviceIdsItemSource.Count > 0) { slectedIndex = 0; }
+            if (selectedIndex < 0 && DeviceIdsItemSource.Count > 0) { selectedIndex = 0; }
 
-            DeviceIdsSelectedIndex = slectedIndex;
+            DeviceIdsSelectedIndex = selectedIndex;
         }
 
         private void Button_Rename_Device_Click(object sender, RoutedEventArgs e)
@@ -405,22 +405,22 @@ namespace MQTTspBSimulator
 
         private void Button_Remove_Variable_Click(object sender, RoutedEventArgs e)
         {
-            var slectedIndex = VariableSelectedIndex;
+            var selectedIndex = VariableSelectedIndex;
 
-            if (slectedIndex < 0) { return; }
-            if (slectedIndex >= VariablesItemSource.Count) { return; }
+            if (selectedIndex < 0) { return; }
+            if (selectedIndex >= VariablesItemSource.Count) { return; }
 
             var variablesList = VariablesItemSource.ToList();
-            variablesList.RemoveAt(slectedIndex);
+            variablesList.RemoveAt(selectedIndex);
 
             VariablesItemSource = new ObservableCollection<Variable>(variablesList);
 
-            if (VariablesItemSource.Count > slectedIndex) { }
-            else { slectedIndex--; }
+            if (VariablesItemSource.Count > selectedIndex) { }
+            else { selectedIndex--; }
 
-            if (slectedIndex < 0 && VariablesItemSource.Count > 0) { slectedIndex = 0; }
+            if (selectedIndex < 0 && VariablesItemSource.Count > 0) { selectedIndex = 0; }
 
-            VariableSelectedIndex = slectedIndex;
+            VariableSelectedIndex = selectedIndex;
         }
 
         private void Button_Cancel_Click(object sender, RoutedEventArgs e)

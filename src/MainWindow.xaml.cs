@@ -1137,14 +1137,13 @@ namespace MQTTspBSimulator
             {
                 string name = TConvert.To<string>(row["Name"]);
                 bool hasChildren = TConvert.To<bool>(row["hasChildren"]);
-                // The flag is inverted, so the constructor receives true for rows that are not
-                // attributes. That argument appears as IsBranch elsewhere in this file.
-                bool isAttribute = !TConvert.To<bool>(row["isAttribute"]);
+                // A row that is not an attribute is a branch.
+                bool isBranch = !TConvert.To<bool>(row["isAttribute"]);
                 string type = TConvert.To<string>(row["Type"]);
                 string value = TConvert.To<string>(row["Value"]);
                 DateTime timestamp = TConvert.To<DateTime>(row["Timestamp"]);
 
-                TreeGridObject treeGridObject = new TreeGridObject(name, type, timestamp, value, isAttribute, parent);
+                TreeGridObject treeGridObject = new TreeGridObject(name, type, timestamp, value, isBranch, parent);
 
                 rVal.Add(treeGridObject);
             }
@@ -1240,8 +1239,8 @@ namespace MQTTspBSimulator
                     return;
                 }
 
-                ObservableCollection<TreeGridObject> collectionOfGroups = groupIdElement.Children;
-                List<TreeGridObject> groupsIds = groupIdElement.Children.ToList();
+                ObservableCollection<TreeGridObject> collectionOfNodeIds = groupIdElement.Children;
+                List<TreeGridObject> nodeIdsOfGroup = groupIdElement.Children.ToList();
 
                 if (isNodeIdElementAdded)
                 {
@@ -1250,10 +1249,10 @@ namespace MQTTspBSimulator
                     int nodeIdFound = children.FindIndex(x => string.Equals(x.Name, nodeId));
                     if (nodeIdFound >= 0)
                     {
-                        // groupsIds is a snapshot copy, so adding to it does not change the tree.
-                        // Only collectionOfGroups updates the grid.
-                        groupsIds.Add(children[nodeIdFound]);
-                        collectionOfGroups.Add(children[nodeIdFound]);
+                        // nodeIdsOfGroup is a snapshot copy, so adding to it does not change the tree.
+                        // Only collectionOfNodeIds updates the grid.
+                        nodeIdsOfGroup.Add(children[nodeIdFound]);
+                        collectionOfNodeIds.Add(children[nodeIdFound]);
                     }
 
                     return;
@@ -1262,13 +1261,13 @@ namespace MQTTspBSimulator
                 {
                     // The index is taken from the snapshot and used on the live collection. Both
                     // were read together from the same children, so they line up.
-                    int groupIdFound = groupsIds.FindIndex(x => string.Equals(x.Name, nodeId));
-                    if (groupIdFound < 0)
+                    int nodeIdFound = nodeIdsOfGroup.FindIndex(x => string.Equals(x.Name, nodeId));
+                    if (nodeIdFound < 0)
                     {
                         return;
                     }
 
-                    TreeGridObject nodeIdGridObject = collectionOfGroups[groupIdFound];
+                    TreeGridObject nodeIdGridObject = collectionOfNodeIds[nodeIdFound];
                     List<TreeGridObject> nodeIdChildren = nodeIdGridObject.Children.ToList();
                     children = GetChildrenElements(nodeIdGridObject);
                     if (children is null)
@@ -1277,10 +1276,10 @@ namespace MQTTspBSimulator
                         return;
                     }
 
-                    groupIdFound = children.FindIndex(x => string.Equals(x.Name, deviceId));
-                    if (groupIdFound >= 0)
+                    int deviceIdFound = children.FindIndex(x => string.Equals(x.Name, deviceId));
+                    if (deviceIdFound >= 0)
                     {
-                        nodeIdGridObject.Children.Add(children[groupIdFound]);
+                        nodeIdGridObject.Children.Add(children[deviceIdFound]);
                     }
                 }
             }
@@ -1301,10 +1300,9 @@ namespace MQTTspBSimulator
 
                 string[] tokens = elementName.Split('/');
 
-                // In this method, 2 tokens mean a node is removed and 3 mean a device, even though
-                // the names say group and node.
-                bool isGroupIdElementAdded = tokens is not null && tokens.Length == 2;
-                bool isNodeIdElementAdded = tokens is not null && tokens.Length == 3;
+                // Paths split as group/node or group/node/device.
+                bool isNodeIdElementRemoved = tokens is not null && tokens.Length == 2;
+                bool isDeviceIdElementRemoved = tokens is not null && tokens.Length == 3;
 
                 string groupId = tokens != null && tokens.Length >= 1 ? tokens[0].Trim() : "";
                 string nodeId = tokens != null && tokens.Length >= 2 ? tokens[1].Trim() : "";
@@ -1337,29 +1335,29 @@ namespace MQTTspBSimulator
                     return;
                 }
 
-                ObservableCollection<TreeGridObject> collectionOfGroups = groupIdElement.Children;
-                List<TreeGridObject> groupsIds = groupIdElement.Children.ToList();
+                ObservableCollection<TreeGridObject> collectionOfNodeIds = groupIdElement.Children;
+                List<TreeGridObject> nodeIdsOfGroup = groupIdElement.Children.ToList();
 
-                if (isGroupIdElementAdded)
+                if (isNodeIdElementRemoved)
                 {
-                    int nodeIdFound = groupsIds.FindIndex(x => string.Equals(x.Name, nodeId));
+                    int nodeIdFound = nodeIdsOfGroup.FindIndex(x => string.Equals(x.Name, nodeId));
                     if (nodeIdFound >= 0)
                     {
-                        groupsIds.RemoveAt(nodeIdFound);
-                        collectionOfGroups.RemoveAt(nodeIdFound);
+                        nodeIdsOfGroup.RemoveAt(nodeIdFound);
+                        collectionOfNodeIds.RemoveAt(nodeIdFound);
                     }
 
                     return;
                 }
-                else if (isNodeIdElementAdded)
+                else if (isDeviceIdElementRemoved)
                 {
-                    int groupIdFound = groupsIds.FindIndex(x => string.Equals(x.Name, nodeId));
-                    if (groupIdFound < 0)
+                    int nodeIdFound = nodeIdsOfGroup.FindIndex(x => string.Equals(x.Name, nodeId));
+                    if (nodeIdFound < 0)
                     {
                         return;
                     }
 
-                    TreeGridObject nodeIdGridObject = collectionOfGroups[groupIdFound];
+                    TreeGridObject nodeIdGridObject = collectionOfNodeIds[nodeIdFound];
                     int deviceIdFound = nodeIdGridObject.Children.ToList().FindIndex(x => string.Equals(x.Name, deviceId));
                     if (deviceIdFound >= 0)
                     {
@@ -1424,12 +1422,12 @@ namespace MQTTspBSimulator
              * Check if any of children has attributes and then add curren TreeGridObject
              * to the parentWithAttributes to be read the variable in the backgroung.
              */
-            bool parentWithChildren = false;
+            bool parentWithAttributes = false;
             foreach (TreeGridObject child in childrenElements)
             {
                 if (!child.IsBranch)
                 {
-                    parentWithChildren = true;
+                    parentWithAttributes = true;
 
                     break;
                 }
@@ -1437,7 +1435,7 @@ namespace MQTTspBSimulator
 
             // A parent is watched only if at least one child is a leaf. The Contains check
             // prevents duplicates.
-            if (parentWithChildren && !parentsWithAttributesToRequestRead.Contains(currentItem))
+            if (parentWithAttributes && !parentsWithAttributesToRequestRead.Contains(currentItem))
             {
                 lock (parentsWithAttributesToRequestRead)
                     parentsWithAttributesToRequestRead.Add(currentItem);

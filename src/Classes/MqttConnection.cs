@@ -156,40 +156,40 @@ namespace MQTTspBSimulator.Classes
 
             // A failing DBIRTH does not stop the remaining devices; only the last failure is
             // returned.
-            TValidationResult result2 = TValidationResult.ValidResult;
+            TValidationResult lastFailure = TValidationResult.ValidResult;
             foreach (var deviceId in listOfDeviceIds)
             {
                 result = PublishDBIRTHPayload(groupID.Name, nodeID.Name, deviceId.Name, deviceId.DeviceVariables.VariablesList);
-                if (!result.IsValid) { result2 = result; }
+                if (!result.IsValid) { lastFailure = result; }
             }
 
-            return result2;
+            return lastFailure;
         }
 
         public TValidationResult PublishDeathPayloads()
         {
-            TValidationResult result2 = TValidationResult.ValidResult;
+            TValidationResult lastFailure = TValidationResult.ValidResult;
             foreach (var deviceId in listOfDeviceIds)
             {
                 TValidationResult result = PublishDEATHPayload(groupID.Name, nodeID.Name, deviceId.Name);
-                if (!result.IsValid) { result2 = result; }
+                if (!result.IsValid) { lastFailure = result; }
             }
             // NDEATH is sent once, after the devices' DDEATH, also for a node without devices.
             TValidationResult nodeResult = PublishDEATHPayload(groupID.Name, nodeID.Name, null);
-            if (!nodeResult.IsValid) { result2 = nodeResult; }
-            return result2;
+            if (!nodeResult.IsValid) { lastFailure = nodeResult; }
+            return lastFailure;
         }
 
         public TValidationResult PublishDataPayload(Random random)
         {
-            TValidationResult result2 = TValidationResult.ValidResult;
+            TValidationResult lastFailure = TValidationResult.ValidResult;
             foreach (var deviceId in listOfDeviceIds)
             {
                 TValidationResult result = AddTopicAndPayloadToBePublished(groupID.Name, nodeID.Name, deviceId.Name, deviceId.DeviceVariables.VariablesList, random);
-                if (!result.IsValid) { result2 = result; }
+                if (!result.IsValid) { lastFailure = result; }
             }
 
-            return result2;
+            return lastFailure;
         }
 
         private TValidationResult SubscribeToNodeRebirthTopic(string groupId)
@@ -354,17 +354,17 @@ namespace MQTTspBSimulator.Classes
                     Payload payload = TMQTTspBClient.GetPayloadFromArraySegment(message.Payload);
                     if (payload == null) { continue; }
 
-                    bool isnode = topic.IndexOf("/NCMD/", StringComparison.OrdinalIgnoreCase) >= 0;
-                    bool isdev = topic.IndexOf("/DCMD/", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isNodeCommand = topic.IndexOf("/NCMD/", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isDeviceCommand = topic.IndexOf("/DCMD/", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (payload.Metric == null || payload.Metric.Count < 1)
                         continue;
 
                     bool publishBirth = false;
                     string name = payload.Metric[0].Name;
-                    if (isnode && string.Equals(name, "Node Control/Rebirth", StringComparison.OrdinalIgnoreCase)) { publishBirth = true; }
+                    if (isNodeCommand && string.Equals(name, "Node Control/Rebirth", StringComparison.OrdinalIgnoreCase)) { publishBirth = true; }
                     // Only the first metric is checked; a command whose rebirth metric is not
                     // first is ignored.
-                    if (isdev && string.Equals(payload.Metric[0].Name, "Device Control/Rebirth", StringComparison.OrdinalIgnoreCase)) publishBirth |= true;
+                    if (isDeviceCommand && string.Equals(payload.Metric[0].Name, "Device Control/Rebirth", StringComparison.OrdinalIgnoreCase)) publishBirth |= true;
 
                     if (publishBirth)
                         PublishBirthPayloads();

@@ -157,29 +157,29 @@ namespace MQTTspBSimulator.Classes.TreeGrid
 		{
 			get
 			{
-				string card = FullDisplayString;
+				string fullDisplayString = FullDisplayString;
 
-				if (string.IsNullOrEmpty(card))
+				if (string.IsNullOrEmpty(fullDisplayString))
 					return "";
 
-				string[] cardLines = card.Split('/');
+				string[] pathSegments = fullDisplayString.Split('/');
 
-				if (cardLines == null || cardLines.Length < 1)
+				if (pathSegments == null || pathSegments.Length < 1)
 					return "";
 
-				if (cardLines.Length == 1)
+				if (pathSegments.Length == 1)
 					return "";
 
-				string bareCard = "";
-				for ( uint cnt = 1; cnt < cardLines.Length; cnt++)
+				string address = "";
+				for ( uint cnt = 1; cnt < pathSegments.Length; cnt++)
                 {
 					if (cnt > 1)
-						bareCard += "/";
+						address += "/";
 
-					 bareCard += cardLines[cnt];
+					 address += pathSegments[cnt];
 				}
 
-				return bareCard;
+				return address;
 			}
 		}
 
