@@ -260,7 +260,7 @@ namespace MQTTspBSimulator
                 {
                     if(File.Exists(ProductPaths.ToolsSettings + @"MQTTspBSimulator.config.xml"))
                     {
-                        config = ProductPaths.ToolsSettings + @"MQTTspBSimulator.config.xml"; ;
+                        config = ProductPaths.ToolsSettings + @"MQTTspBSimulator.config.xml";
                         configFileFound = true;
                     }
                 }

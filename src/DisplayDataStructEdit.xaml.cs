@@ -100,7 +100,7 @@ namespace MQTTspBSimulator
             var removedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
             if (removedItem != null && removedItem is NodeItem)
             {
-                NodeItem nodeItem = e.RemovedItems.Count > 0 ? (NodeItem)(e.RemovedItems[0]) : null;
+                NodeItem nodeItem = (NodeItem)removedItem;
                 if (nodeItem != null)
                 {
                     // A group that is not yet valid, such as a new one, receives the grid's
@@ -331,7 +331,7 @@ namespace MQTTspBSimulator
                 line = line.Substring(KEY_VALUE_START_TAG.Length);
                 endIndex = line.LastIndexOf(" />");
                 if(endIndex >= 0)
-                line = line.Substring(0, line.LastIndexOf(" />") - 1);
+                line = line.Substring(0, endIndex - 1);
                 // The line is split on spaces. A key, or a value part such as a defaultValue
                 // containing a space, loses everything after the first space.
                 line = line.Replace(" ", "|");
@@ -361,8 +361,7 @@ namespace MQTTspBSimulator
                         endIndex = attributeValue.LastIndexOf("/>");
                         if (endIndex >= 0)
                         {
-                            int desiredLength = attributeValue.Length - (attributeValue.Length - endIndex);
-                            attributeValue = attributeValue.Substring(0, desiredLength);
+                            attributeValue = attributeValue.Substring(0, endIndex);
                         }
                         // The value holds ';'-separated fields such as
                         // Type=float;Sampling=constant;range=50;90;defaultValue=65, where a field
@@ -372,7 +371,6 @@ namespace MQTTspBSimulator
                         {
                             if (valueField.StartsWith("Type=", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                attributeValue = attributeValue.Trim('"');
                                 attributeValue = valueField.Substring("Type=".Length);
                                 item.Type = attributeValue;
                             }
@@ -464,7 +462,7 @@ namespace MQTTspBSimulator
                             }
 
                         }
-                        else if (configSectionFound & placeholderAdded)
+                        else if (configSectionFound && placeholderAdded)
                         {
                             nodeValuesString += line + "\n";
                             configFileText += KEYVALUE_PLACEHOLDER + "\n";

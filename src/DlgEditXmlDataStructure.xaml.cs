@@ -30,7 +30,7 @@ namespace MQTTspBSimulator
 
                 if (groupID != null && deviceIdsItemSource != null)
                 {
-                    groupID.NodeIDs = new NodeIDs() { NodeIDsList = new List<NodeID>(nodeIdsItemSource.ToList()) };
+                    groupID.NodeIDs = new NodeIDs() { NodeIDsList = nodeIdsItemSource.ToList() };
                 }
 
                 NotifyPropertyChanged("NodeIdsItemSource");
@@ -54,7 +54,7 @@ namespace MQTTspBSimulator
                 // to. A node or device read without its DeviceIDs or Variables element gets one.
                 if (groupID != null && deviceIdsItemSource != null && NodeIdsSelectedIndex >= 0)
                 {
-                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs = new DeviceIDs() { DeviceIDsList = new List<DeviceID>(deviceIdsItemSource.ToList()) };
+                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs = new DeviceIDs() { DeviceIDsList = deviceIdsItemSource.ToList() };
                 }
 
                 NotifyPropertyChanged("DeviceIdsItemSource");
@@ -74,7 +74,7 @@ namespace MQTTspBSimulator
 
                 if (groupID != null && variablesItemSource != null && NodeIdsSelectedIndex >= 0 && deviceIdsSelectedIndex >= 0)
                 {
-                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs.DeviceIDsList[deviceIdsSelectedIndex].DeviceVariables = new Variables() { VariablesList = new List<Variable>(variablesItemSource.ToList()) };
+                    groupID.GetNodeIdList()[NodeIdsSelectedIndex].DeviceIDs.DeviceIDsList[deviceIdsSelectedIndex].DeviceVariables = new Variables() { VariablesList = variablesItemSource.ToList() };
                 }
 
                 NotifyPropertyChanged("VariablesItemSource");

@@ -521,7 +521,7 @@ namespace MQTTspBSimulator
             {
                 try
                 {
-                    List<TreeGridObject> parentsWithAttsToRequest = new List<TreeGridObject>();
+                    List<TreeGridObject> parentsWithAttsToRequest;
                     // The list is copied under the lock so the UI thread can add or remove watched
                     // parents while this pass walks the snapshot.
                     lock (this.parentsWithAttributesToRequestRead)
@@ -763,7 +763,7 @@ namespace MQTTspBSimulator
                 {
                     // The result is discarded. Querying the empty path only primes the browser,
                     // and the tree is filled later through ChildrenElementChanged.
-                    DataTable groupIdTable = MQTTspB.GetChildrenElements(mqttUtilServer, "", false, false, false, out errors);
+                    MQTTspB.GetChildrenElements(mqttUtilServer, "", false, false, false, out errors);
                 }
             }
             catch (Exception ex)
@@ -1268,7 +1268,6 @@ namespace MQTTspBSimulator
                     }
 
                     TreeGridObject nodeIdGridObject = collectionOfNodeIds[nodeIdFound];
-                    List<TreeGridObject> nodeIdChildren = nodeIdGridObject.Children.ToList();
                     children = GetChildrenElements(nodeIdGridObject);
                     if (children is null)
                     {

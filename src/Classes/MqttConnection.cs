@@ -364,7 +364,7 @@ namespace MQTTspBSimulator.Classes
                     if (isNodeCommand && string.Equals(name, "Node Control/Rebirth", StringComparison.OrdinalIgnoreCase)) { publishBirth = true; }
                     // Only the first metric is checked; a command whose rebirth metric is not
                     // first is ignored.
-                    if (isDeviceCommand && string.Equals(payload.Metric[0].Name, "Device Control/Rebirth", StringComparison.OrdinalIgnoreCase)) publishBirth |= true;
+                    if (isDeviceCommand && string.Equals(name, "Device Control/Rebirth", StringComparison.OrdinalIgnoreCase)) publishBirth = true;
 
                     if (publishBirth)
                         PublishBirthPayloads();
@@ -391,7 +391,7 @@ namespace MQTTspBSimulator.Classes
                 {
                     try
                     {
-                        TValidationResult result = tmqttClient.PublishDDATAPayload(payload);
+                        tmqttClient.PublishDDATAPayload(payload);
                     }
                     catch (Exception exp)
                     {

@@ -353,7 +353,7 @@ namespace MQTTspBSimulator.Classes.XmlParser
 				var maximum = this.ConvertValueToIntInvariantCulture(this.Max);
 				// Random.Next excludes the upper bound, so with Min 10 and Max 35 values range 10
 				// to 34; Max must not be below Min or Next throws.
-				randomValue = this.ConvertValueToIntInvariantCulture(random.Next(minimum, maximum));
+				randomValue = random.Next(minimum, maximum);
 			}
 			if (this.VarType == VariableType.Double)
 			{
@@ -404,18 +404,17 @@ namespace MQTTspBSimulator.Classes.XmlParser
 		private string GetRandomString(object max, Random random)
 		{
 			int length = this.ConvertValueToIntInvariantCulture(max);
-			string get = string.Empty;
+			string randomString = string.Empty;
 			for (int x = 0; x < length; x++)
 			{
-				char c;
 				// Upper bound is exclusive, so characters come from codes 65 to 121, including
 				// some punctuation between the letters.
-				c = Convert.ToChar(random.Next(65, 122));
+				char c = Convert.ToChar(random.Next(65, 122));
 				// Zero or negative length yields an empty string.
-				get += c.ToString();
+				randomString += c.ToString();
 			}
 
-			return get;
+			return randomString;
 		}
 	}
 }
