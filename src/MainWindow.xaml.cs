@@ -467,9 +467,9 @@ namespace MQTTspBSimulator
                 }
                 catch (Exception ex) { ConnectionInfo_OnLogMessage(ex.Message); }
 
-                // The one-second pause sets the continuous publish rate. It sits outside the try
-                // block, so a failing publish also waits a second instead of spinning.
-                System.Threading.Thread.Sleep(1000);
+                // The pause of PublishRate, one second, sets the continuous publish rate. It sits
+                // outside the try block, so a failing publish also waits instead of spinning.
+                System.Threading.Thread.Sleep(connectionInfo.PublishRate);
                 // The progress state is the connection's, so a lost link shows "Not connected".
                 worker.ReportProgress(0, connectionInfo.IsConnected());
             }
