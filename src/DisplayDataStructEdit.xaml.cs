@@ -757,7 +757,7 @@ namespace MQTTspBSimulator
             {
                 return this.type;
             }
-            // Setting Type also updates EnumType, which is the value ToString actually writes.
+            // Setting Type also updates EnumType, which ToString writes only when no Type was set.
             set
             {
                 this.type = value;
