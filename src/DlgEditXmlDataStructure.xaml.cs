@@ -269,12 +269,10 @@ namespace MQTTspBSimulator
             NodeID newNodeID = new NodeID()
             {
                 Name = "NodeID" + lastNodeIdSeed.ToString(),
-                DeviceIDs = new DeviceIDs()
+                DeviceIDs = DeviceIDs.CreateDefaultDeviceIDs(1)
             };
 
             lastNodeIdSeed++;
-
-            newNodeID.DeviceIDs = DeviceIDs.CreateDefaultDeviceIDs(1); // Create one DeviceID.
 
             var nodeIdList = NodeIdsItemSource.ToList();
             nodeIdList.Add(newNodeID);
@@ -330,12 +328,10 @@ namespace MQTTspBSimulator
             DeviceID newDevice = new DeviceID()
             {
                 Name = $"DeviceID{lastDeviceIdSeed}",
-                DeviceVariables = new Variables()
+                DeviceVariables = Variables.CreateDefaultVariables()
             };
 
             lastDeviceIdSeed++;
-
-            newDevice.DeviceVariables = Variables.CreateDefaultVariables();
 
             var deviceIdsList = deviceIdsItemSource.ToList();
             deviceIdsList.Add(newDevice);
