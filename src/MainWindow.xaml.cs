@@ -489,10 +489,10 @@ namespace MQTTspBSimulator
         /// <param name="e">e.UserState -- bool value that tells if the broker is connected or not.</param>
         private void WorkerMqtt_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            bool isConnectedToClientManager = (bool)e.UserState;
+            bool isConnectedToBroker = (bool)e.UserState;
             string statusMessage = $"Connected to Broker: {BrokerUrl}:{BrokerPort} -- Publishing DDATA || || Messages Sent: {_messagesSent}";
 
-            if (!isConnectedToClientManager)
+            if (!isConnectedToBroker)
             {
                 statusMessage = $"Not connected to Broker: {BrokerUrl}:{BrokerPort}";
             }
